@@ -1,4 +1,4 @@
-using ic4.Capi;
+using ic4.Internal;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,0 +1,9 @@
+namespace ic4
+{
+    /// <summary>
+    /// Counters of a display; IDisplay hands it out.
+    /// </summary>
+    public class DisplayStatistics
+    {
+    }
+}
