@@ -150,6 +150,7 @@ namespace Tests
             Click("btnSnapDarkFrame");
             TestCamera.WaitFor(() => Label("labelDarkFrame") == "Dark Frame: 取得済み", "dark frame");
             Click("btnDevice");
+            Assert.Null(Displayed);
             Assert.Equal("Dark Frame: なし", Label("labelDarkFrame"));
             Assert.True(Camera.IsStreaming);
             Assert.True(File.Exists(StatePath));
@@ -157,6 +158,7 @@ namespace Tests
 
             File.Delete(StatePath);
             Click("btnProperties");
+            Assert.Null(Displayed);
             Assert.True(File.Exists(StatePath));
             Assert.True(Camera.IsStreaming);
             NextSet();
@@ -209,7 +211,8 @@ namespace Tests
 
             Get<RadioButton>("radioCommon").Checked = true;
             Assert.Equal("Common", map.GetValueString(PropId.ExposureTimeMode));
-            Assert.Equal(Get<CameraParameterControl>("commonExposureControl").Value, map.GetValueDouble(PropId.ExposureTime));
+            SetValue(Get<CameraParameterControl>("commonExposureControl"), 5000);
+            Assert.Equal(5000.0, map.GetValueDouble(PropId.ExposureTime));
             NextSet();
             set = NextSet();
             means = set.Images.Take(4).Select(image => TestCamera.GroupMean(image, 0, 0)).ToArray();

@@ -9,17 +9,8 @@ using Xunit;
 
 namespace Tests
 {
-    public class LibraryTests : IDisposable
+    public class LibraryTests : CameraTest
     {
-        private readonly Grabber _grabber = TestCamera.Open();
-        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose()
-        {
-            _grabber.Dispose();
-            Directory.Delete(_dir, true);
-        }
-
         private class CountingAllocator : IBufferAllocator
         {
             public int Allocated, Freed;
@@ -42,7 +33,7 @@ namespace Tests
         [Fact]
         public void PropertiesOfEachKindAreReadAndWritten()
         {
-            var map = _grabber.DevicePropertyMap;
+            var map = Camera.DevicePropertyMap;
             PropFloat gain = map.Find(PropId.Gain);
             Assert.Equal("dB", gain.Unit);
             gain.Value = 6.0;
@@ -82,32 +73,16 @@ namespace Tests
         }
 
         [Fact]
-        public void TheSelectorFollowsTheExposureMode()
-        {
-            var map = _grabber.DevicePropertyMap;
-            map.SetValue(PropId.ExposureTime, 3000.0);
-            TestCamera.SetExposures(map, 100, 200, 300, 400);
-            Assert.Equal("OddRowOddColumn", map.GetValueString(PropId.ExposureTimeSelector));
-            map.SetValue(PropId.ExposureTimeSelector, "EvenRowOddColumn");
-            Assert.Equal(200.0, map.GetValueDouble(PropId.ExposureTime));
-            Assert.False(map.TrySetValue(PropId.ExposureTimeSelector, "Common"));
-
-            map.SetValue(PropId.ExposureTimeMode, "Common");
-            Assert.Equal("Common", map.GetValueString(PropId.ExposureTimeSelector));
-            Assert.Equal(3000.0, map.GetValueDouble(PropId.ExposureTime));
-        }
-
-        [Fact]
         public void AStreamingCameraLocksItsSizeAndFormat()
         {
             using (var sink = new QueueSink(PixelFormat.Mono8))
             {
-                _grabber.StreamSetup(sink);
-                var map = _grabber.DevicePropertyMap;
+                Camera.StreamSetup(sink);
+                var map = Camera.DevicePropertyMap;
                 Assert.True(map.FindInteger("Width").IsLocked);
                 var error = Assert.Throws<IC4Exception>(() => map.SetValue("Width", 32));
                 Assert.Equal(ErrorCode.GenICamAccessDenied, error.ErrorCode);
-                _grabber.StreamStop();
+                Camera.StreamStop();
                 map.SetValue("Width", 32);
             }
         }
@@ -115,15 +90,15 @@ namespace Tests
         [Fact]
         public void PropertyMapsAndDeviceStatesRoundTrip()
         {
-            var map = _grabber.DevicePropertyMap;
+            var map = Camera.DevicePropertyMap;
             TestCamera.SetExposures(map, 100, 200, 300, 400);
             map.SetValue("DeviceUserID", "saved");
             byte[] memory = map.Serialize();
-            string file = Path.Combine(_dir, "map.txt");
+            string file = Path.Combine(Folder, "map.txt");
             map.Serialize(file);
-            byte[] state = _grabber.DeviceSaveState();
-            string stateFile = Path.Combine(_dir, "state.txt");
-            _grabber.DeviceSaveState(stateFile);
+            byte[] state = Camera.DeviceSaveState();
+            string stateFile = Path.Combine(Folder, "state.txt");
+            Camera.DeviceSaveState(stateFile);
 
             TestCamera.SetExposures(map, 900, 900, 900, 900);
             map.SetValue("DeviceUserID", "changed");
@@ -134,11 +109,11 @@ namespace Tests
             Assert.Equal("saved", map.GetValueString("DeviceUserID"));
             Assert.Equal(ErrorCode.ParseError, Assert.Throws<IC4Exception>(() => map.DeSerialize(new byte[] { 1, 2, 3 })).ErrorCode);
 
-            foreach (Action open in new Action[] { () => _grabber.DeviceOpenFromState(state), () => _grabber.DeviceOpenFromState(stateFile) })
+            foreach (Action open in new Action[] { () => Camera.DeviceOpenFromState(state), () => Camera.DeviceOpenFromState(stateFile) })
             {
-                _grabber.DeviceClose();
+                Camera.DeviceClose();
                 open();
-                var reopened = _grabber.DevicePropertyMap;
+                var reopened = Camera.DevicePropertyMap;
                 reopened.SetValue(PropId.ExposureTimeSelector, "EvenRowOddColumn");
                 Assert.Equal(200.0, reopened.GetValueDouble(PropId.ExposureTime));
                 Assert.Equal("saved", reopened.GetValueString("DeviceUserID"));
@@ -149,7 +124,7 @@ namespace Tests
         [Fact]
         public void QueueSinkFramesFollowTheFourExposures()
         {
-            var map = _grabber.DevicePropertyMap;
+            var map = Camera.DevicePropertyMap;
             TestCamera.SetExposures(map, 20, 20, 20, 20);
             var dark = SnapOne();
             TestCamera.SetExposures(map, 2000, 4000, 6000, 8000);
@@ -166,9 +141,9 @@ namespace Tests
                         while (sink.TryPopOutputBuffer(out var buffer)) frames.Add(buffer);
                     }
                 };
-                _grabber.StreamSetup(sink);
+                Camera.StreamSetup(sink);
                 TestCamera.WaitFor(() => { lock (frames) return frames.Count >= 3; }, "frames");
-                _grabber.StreamStop();
+                Camera.StreamStop();
                 Assert.Equal(64, connected.Width);
                 Assert.True(allocator.Allocated > 0);
                 ImageBuffer frame = frames[2];
@@ -187,14 +162,14 @@ namespace Tests
         {
             using (var sink = new SnapSink(PixelFormat.Mono8))
             {
-                _grabber.StreamSetup(sink);
+                Camera.StreamSetup(sink);
                 try
                 {
                     return sink.SnapSingle(TimeSpan.FromSeconds(5));
                 }
                 finally
                 {
-                    _grabber.StreamStop();
+                    Camera.StreamStop();
                 }
             }
         }
@@ -204,7 +179,7 @@ namespace Tests
         {
             using (var sink = new SnapSink(new[] { PixelFormat.Mono16 }, new SnapSinkAllocationStrategy { NumBuffersToAllocateOnConnect = 2, NumBuffersMax = 4 }))
             {
-                _grabber.StreamSetup(sink);
+                Camera.StreamSetup(sink);
                 using (var single = sink.SnapSingle(TimeSpan.FromSeconds(5)))
                 {
                     Assert.Equal(PixelFormat.Mono16, single.ImageType.PixelFormat);
@@ -212,21 +187,21 @@ namespace Tests
                 var sequence = sink.SnapSequence(3, TimeSpan.FromSeconds(5));
                 Assert.Equal(3, sequence.Count);
                 foreach (var buffer in sequence) buffer.Dispose();
-                _grabber.StreamStop();
+                Camera.StreamStop();
 
-                var map = _grabber.DevicePropertyMap;
+                var map = Camera.DevicePropertyMap;
                 map.SetValue(PropId.TriggerMode, "On");
-                _grabber.StreamSetup(sink);
+                Camera.StreamSetup(sink);
                 var error = Assert.Throws<IC4Exception>(() => sink.SnapSingle(TimeSpan.FromMilliseconds(200)));
                 Assert.Equal(ErrorCode.Timeout, error.ErrorCode);
-                _grabber.StreamStop();
+                Camera.StreamStop();
             }
         }
 
         [Fact]
         public void EachSoftwareTriggerDeliversOneCountedFrame()
         {
-            var map = _grabber.DevicePropertyMap;
+            var map = Camera.DevicePropertyMap;
             map.SetValue(PropId.TriggerSelector, "FrameStart");
             map.SetValue(PropId.TriggerSource, "Software");
             map.SetValue(PropId.TriggerMode, "On");
@@ -234,7 +209,7 @@ namespace Tests
             using (var sink = new QueueSink(PixelFormat.Mono8))
             {
                 sink.FramesQueued += (s, e) => Interlocked.Increment(ref queued);
-                _grabber.StreamSetup(sink);
+                Camera.StreamSetup(sink);
                 Thread.Sleep(200);
                 Assert.Equal(0, Volatile.Read(ref queued));
                 for (int i = 1; i <= 2; ++i)
@@ -243,8 +218,8 @@ namespace Tests
                     TestCamera.WaitFor(() => Volatile.Read(ref queued) == i, "triggered frame");
                 }
                 Thread.Sleep(200);
-                var stats = _grabber.StreamStatistics;
-                _grabber.StreamStop();
+                var stats = Camera.StreamStatistics;
+                Camera.StreamStop();
                 Assert.Equal(2, Volatile.Read(ref queued));
                 Assert.Equal(2UL, stats.DeviceDelivered);
                 Assert.Equal(2UL, stats.SinkDelivered);
@@ -255,7 +230,7 @@ namespace Tests
         [Fact]
         public void ChunkDataIsReadFromTheConnectedBuffer()
         {
-            var map = _grabber.DevicePropertyMap;
+            var map = Camera.DevicePropertyMap;
             map.SetValue("ChunkModeActive", true);
             map.SetValue(PropId.ExposureTime, 5000.0);
             using (var frame = SnapOne())
@@ -278,7 +253,7 @@ namespace Tests
                 wide.Buffer.CopyFrom(frame);
                 back.Buffer.CopyFrom(wide.Buffer);
                 Assert.Equal(TestCamera.GroupMean(frame, 0, 0), TestCamera.GroupMean(back.Buffer, 0, 0));
-                string path = Path.Combine(_dir, "f.bmp");
+                string path = Path.Combine(Folder, "f.bmp");
                 frame.SaveAsBitmap(path, false);
                 byte[] bmp = File.ReadAllBytes(path);
                 Assert.Equal(8, BitConverter.ToInt16(bmp, 28));

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
 using ic4;
@@ -65,6 +66,21 @@ namespace Tests
                 for (int c = c0; c < type.Width; c += 2)
                     sum += data[r * image.Pitch + c];
             return sum / (type.Width * type.Height / 4);
+        }
+    }
+
+    /// <summary>
+    /// A test with the simulated camera open and a temporary folder of its own.
+    /// </summary>
+    public abstract class CameraTest : IDisposable
+    {
+        protected readonly Grabber Camera = TestCamera.Open();
+        protected readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+
+        public void Dispose()
+        {
+            Camera.Dispose();
+            Directory.Delete(Folder, true);
         }
     }
 }

@@ -6,17 +6,8 @@ using Xunit;
 
 namespace Tests
 {
-    public class VideoWriterTests : IDisposable
+    public class VideoWriterTests : CameraTest
     {
-        private readonly Grabber _grabber = TestCamera.Open();
-        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose()
-        {
-            _grabber.Dispose();
-            Directory.Delete(_dir, true);
-        }
-
         private static string Probe(string path)
         {
             var info = new ProcessStartInfo("ffprobe", "-v error -count_frames -select_streams v:0 -show_entries stream=codec_name,nb_read_frames -of csv=p=0 \"" + path + "\"")
@@ -37,14 +28,14 @@ namespace Tests
         [InlineData(VideoWriterType.MP4_H265, "hevc")]
         public void CameraFramesAreWrittenToAnMp4OfEachType(VideoWriterType type, string codec)
         {
-            string path = Path.Combine(_dir, "video.mp4");
+            string path = Path.Combine(Folder, "video.mp4");
             using (var writer = new VideoWriter(type))
             using (var sink = new SnapSink(PixelFormat.Mono8))
             {
                 writer.PropertyMap.SetValue("Bitrate", 2000);
-                _grabber.StreamSetup(sink);
+                Camera.StreamSetup(sink);
                 var frames = sink.SnapSequence(5, TimeSpan.FromSeconds(5));
-                _grabber.StreamStop();
+                Camera.StreamStop();
                 writer.BeginFile(path, frames[0].ImageType, 25.0);
                 for (int i = 0; i < frames.Count; ++i)
                 {
@@ -62,11 +53,11 @@ namespace Tests
             using (var writer = new VideoWriter(VideoWriterType.MP4_H264))
             using (var sink = new SnapSink(PixelFormat.Mono8))
             {
-                _grabber.StreamSetup(sink);
+                Camera.StreamSetup(sink);
                 using (var frame = sink.SnapSingle(TimeSpan.FromSeconds(5)))
                 {
-                    _grabber.StreamStop();
-                    writer.BeginFile(Path.Combine(_dir, "wrong.mp4"), new ImageType(PixelFormat.Mono8, 32, 48), 25.0);
+                    Camera.StreamStop();
+                    writer.BeginFile(Path.Combine(Folder, "wrong.mp4"), new ImageType(PixelFormat.Mono8, 32, 48), 25.0);
                     var error = Assert.Throws<IC4Exception>(() => writer.AddFrame(frame));
                     Assert.Equal(ErrorCode.ImageTypeMismatch, error.ErrorCode);
                 }

@@ -111,13 +111,7 @@ namespace IMX900_HDR
                 copy = wrap.Clone();
             }
 
-            Mat old;
-            lock (_darkFrameLock)
-            {
-                old = _darkFrame;
-                _darkFrame = copy;
-            }
-            old?.Dispose();
+            ReplaceDarkFrame(copy);
         }
 
         /// <summary>
@@ -125,13 +119,18 @@ namespace IMX900_HDR
         /// </summary>
         public void ResetDarkFrame()
         {
+            ReplaceDarkFrame(null);
+        }
+
+        private void ReplaceDarkFrame(Mat darkFrame)
+        {
             Mat old;
             lock (_darkFrameLock)
             {
                 old = _darkFrame;
-                _darkFrame = null;
+                _darkFrame = darkFrame;
             }
-            // Only reached with a dark frame set, so a reset before the first frame does not load
+            // Only a set dark frame is disposed, so a reset before the first frame does not load
             // OpenCvSharp.
             old?.Dispose();
         }
