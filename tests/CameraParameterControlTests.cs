@@ -8,7 +8,7 @@ namespace Tests
 {
     public class CameraParameterControlTests
     {
-        private static T Child<T>(Control control) where T : Control
+        internal static T Child<T>(Control control) where T : Control
         {
             return control.Controls[0].Controls.OfType<T>().Single();
         }

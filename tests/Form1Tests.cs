@@ -91,7 +91,7 @@ namespace Tests
 
         private static void SetValue(CameraParameterControl control, decimal value)
         {
-            control.Controls[0].Controls.OfType<NumericUpDown>().Single().Value = value;
+            CameraParameterControlTests.Child<NumericUpDown>(control).Value = value;
         }
 
         private static byte Pixel(ImageBuffer image, int row, int column)

@@ -90,6 +90,16 @@ bool write_file(const char* path, const std::string& data) {
     return good ? true : fail(E_FILE_WRITE, std::string("cannot write ") + path);
 }
 
+bool copy_to_allocator(const std::string& doc, void* (*alloc)(uint64_t), void** data, uint64_t* size) {
+    void* p = alloc(doc.size());
+    if (!p) return fail(E_OUT_OF_MEMORY, "allocator returned NULL");
+    std::memcpy(p, doc.data(), doc.size());
+    *data = p;
+    *size = doc.size();
+    set_ok();
+    return true;
+}
+
 // ---------------------------------------------------------------- pixel formats and conversion
 int bytes_per_pixel(int32_t fmt) {
     switch (fmt) {

@@ -81,6 +81,8 @@ bool lib_ready();                                 // false (and error set) befor
 FILE* open_file(const char* path, const char* mode);  // sets file errors on failure
 bool read_file(const char* path, std::string& out);
 bool write_file(const char* path, const std::string& data);
+// Hands a serialized document to the caller's allocator, as the *_serialize/*_save_state calls do.
+bool copy_to_allocator(const std::string& doc, void* (*alloc)(uint64_t), void** data, uint64_t* size);
 
 // ---- images (core.cpp) ----
 int bytes_per_pixel(int32_t fmt);                      // 0: format not handled

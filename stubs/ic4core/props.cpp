@@ -821,13 +821,7 @@ static bool deserialize(IC4_PROPMAP* map, const std::string& text) {
 API bool ic4_propmap_serialize_to_memory(IC4_PROPMAP* map, void* (*alloc)(uint64_t), void** data, uint64_t* size) {
     NEED(alloc && data && size, false);
     std::string doc;
-    if (!serialize(map, doc)) return false;
-    void* p = alloc(doc.size());
-    if (!p) return fail(E_OUT_OF_MEMORY, "allocator returned NULL");
-    std::memcpy(p, doc.data(), doc.size());
-    *data = p;
-    *size = doc.size();
-    return done(true);
+    return serialize(map, doc) && copy_to_allocator(doc, alloc, data, size);
 }
 
 API bool ic4_propmap_deserialize_from_memory(IC4_PROPMAP* map, const void* data, uint64_t size) {

@@ -580,14 +580,7 @@ static bool save_state(IC4_GRABBER* g, std::string& doc) {
 API bool ic4_grabber_device_save_state(IC4_GRABBER* g, void* (*alloc)(uint64_t), void** data, uint64_t* size) {
     NEED(alloc && data && size, false);
     std::string doc;
-    if (!save_state(g, doc)) return false;
-    void* p = alloc(doc.size());
-    if (!p) return fail(E_OUT_OF_MEMORY, "allocator returned NULL");
-    std::memcpy(p, doc.data(), doc.size());
-    *data = p;
-    *size = doc.size();
-    set_ok();
-    return true;
+    return save_state(g, doc) && copy_to_allocator(doc, alloc, data, size);
 }
 
 API bool ic4_grabber_device_save_state_to_file_x(IC4_GRABBER* g, const char* path) {
