@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using IMX900_HDR;
 using Xunit;
@@ -13,6 +14,12 @@ namespace Tests
             return control.Controls[0].Controls.OfType<T>().Single();
         }
 
+        private static void PressRight(CameraParameterControl control)
+        {
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(Child<TrackBar>(control), new object[] { new KeyEventArgs(Keys.Right) });
+        }
+
         [Fact]
         public void ValuesSnapToTheStepGridBeforeTheyAreClamped()
         {
@@ -24,6 +31,8 @@ namespace Tests
                 Assert.Equal(8.0, control.Value);
                 control.SetValueSilently(5.0);
                 Assert.Equal(4.0, control.Value);
+                PressRight(control);
+                Assert.Equal(8.0, control.Value);
             }
         }
 
@@ -51,6 +60,11 @@ namespace Tests
                 control.SetValueSilently(2.0);
                 Assert.Equal(1.0, control.Value);
                 Child<TrackBar>(control).Value = 1000;
+                Assert.Equal(5.0, control.Value);
+                Child<NumericUpDown>(control).Value = 2.2m;
+                Assert.Equal(3.0, control.Value);
+                Assert.Equal(500, Child<TrackBar>(control).Value);
+                PressRight(control);
                 Assert.Equal(5.0, control.Value);
             }
         }

@@ -94,6 +94,10 @@ namespace Tests
             TestCamera.SetExposures(map, 100, 200, 300, 400);
             map.SetValue("DeviceUserID", "saved");
             byte[] memory = map.Serialize();
+            var stream = new MemoryStream();
+            stream.WriteByte(0);
+            map.Serialize(stream);
+            stream.Position = 1;
             string file = Path.Combine(Folder, "map.txt");
             map.Serialize(file);
             byte[] state = Camera.DeviceSaveState();
@@ -106,6 +110,9 @@ namespace Tests
             Assert.Equal(400.0, map.GetValueDouble(PropId.ExposureTime));
             map.SetValue("DeviceUserID", "changed");
             map.DeSerialize(file);
+            Assert.Equal("saved", map.GetValueString("DeviceUserID"));
+            map.SetValue("DeviceUserID", "changed");
+            map.DeSerialize(stream);
             Assert.Equal("saved", map.GetValueString("DeviceUserID"));
             Assert.Equal(ErrorCode.ParseError, Assert.Throws<IC4Exception>(() => map.DeSerialize(new byte[] { 1, 2, 3 })).ErrorCode);
 

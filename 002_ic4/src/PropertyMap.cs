@@ -1264,11 +1264,19 @@ namespace ic4
             });
             IntPtr data;
             ulong len;
-            // If serialization fails after the allocator ran, ThrowLastError leaves this method
-            // before the pin is released below.
-            if (!NativeInterface.PropmapSerializeToMemory(Handle, allocator, out data, out len))
+            // The pin is released only after the native call has finished writing, and also when
+            // serialization fails after the allocator ran; freeing it earlier would let the array
+            // move while the native side still used its address.
+            try
             {
-                IC4Exception.ThrowLastError(null);
+                if (!NativeInterface.PropmapSerializeToMemory(Handle, allocator, out data, out len))
+                {
+                    IC4Exception.ThrowLastError(null);
+                }
+            }
+            finally
+            {
+                arrHandle?.Free();
             }
             // A successful call that never invoked the allocator leaves nothing to unpin or
             // return, so it is reported as an internal error.
@@ -1276,9 +1284,6 @@ namespace ic4
             {
                 throw new IC4Exception(ErrorCode.Internal, "Unexpected !arrHandle.HasValue");
             }
-            // The pin is released only after the native call has finished writing; freeing it
-            // earlier would let the array move while the native side still used its address.
-            arrHandle.Value.Free();
             if (arr == null)
             {
                 throw new IC4Exception(ErrorCode.Internal, "Unexpected arr == null");
@@ -1343,12 +1348,10 @@ namespace ic4
             {
                 throw new ArgumentNullException(nameof(strm));
             }
-            // Allocates strm.Length bytes, so the stream must support Length, and the size comes
-            // from the full length, not from the current position. A single Read call may return
-            // fewer bytes than asked, and its return value is not checked.
-            byte[] data = new byte[strm.Length];
-            strm.Read(data, 0, data.Length);
-            DeSerialize(data);
+            // Reads from the current position to the end; CopyTo repeats Read until it returns 0.
+            var data = new System.IO.MemoryStream();
+            strm.CopyTo(data);
+            DeSerialize(data.ToArray());
         }
 
         public void DeSerialize(string fileName)

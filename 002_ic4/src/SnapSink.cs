@@ -30,8 +30,6 @@ namespace ic4
         {
             NativeInterface.IC4_SNAPSINK_CONFIG config;
             config = new NativeInterface.IC4_SNAPSINK_CONFIG();
-            (config.pixel_formats, config.num_pixel_formats) = MarshalHelper.AllocArray(acceptedPixelFormats?.Select(fmt => (int)fmt));
-            
             if (strategy != null)
             {
                 // Negatives are rejected because they are cast to UInt64 below.
@@ -67,6 +65,8 @@ namespace ic4
             {
                 config.allocator = AllocatorAdapter.Wrap(customAllocator);
             }
+            // Allocated after the checks above, so a refused strategy leaves nothing to free.
+            (config.pixel_formats, config.num_pixel_formats) = MarshalHelper.AllocArray(acceptedPixelFormats?.Select(fmt => (int)fmt));
             try
             {
                 if (!NativeInterface.SnapsinkCreate(out var handle, ref config))

@@ -123,6 +123,15 @@ namespace IMX900_HDR
                 // Log scale needs a positive minimum and a nonzero span. Otherwise Log10 yields
                 // -Infinity or NaN, or the fraction divides by zero.
                 _logarithmic = logarithmic && minimum > 0.0 && maximum > minimum;
+                // A keyboard step on the slider must reach the next allowed value, or the snap puts
+                // the slider back. When one value step spans between 1 and 2 slider positions, a
+                // move of 2 positions is the least that always leaves the current value.
+                double positionsPerStep = SliderResolution * (_validValues != null && _validValues.Length > 1
+                    ? 1.0 / (_validValues.Length - 1)
+                    : _increment > 0.0 && !_logarithmic && maximum > minimum
+                        ? Math.Min(1.0, _increment / (maximum - minimum)) : 0.0);
+                _trackBar.SmallChange = positionsPerStep > 1.0 ? Math.Max(2, (int)Math.Round(positionsPerStep)) : 1;
+                _trackBar.LargeChange = Math.Max(5, _trackBar.SmallChange);
 
                 decimal safeMinimum = ToDecimal(minimum);
                 decimal safeMaximum = ToDecimal(maximum);
@@ -219,7 +228,8 @@ namespace IMX900_HDR
             _updating = true;
             try
             {
-                UpdateTrackBar((double)_numeric.Value);
+                // A typed value is snapped to the allowed values like a slider move.
+                SetValueCore((double)_numeric.Value);
             }
             finally
             {

@@ -463,17 +463,23 @@ namespace IMX900_HDR
             try
             {
                 PropertyMap map = _grabber.DevicePropertyMap;
-                map.SetValue(PropId.ExposureAuto, "Off");
+                // ExposureAuto may not exist on every device; a failure here is not fatal.
+                try { map.SetValue(PropId.ExposureAuto, "Off"); } catch { }
                 map.SetValue(PropId.ExposureTimeMode, individual ? "Individual" : "Common");
                 // Must be set before the loop: WriteIndividualExposure returns at once while
                 // _hdrEnabled is false, so switching from Common would otherwise write none of the
                 // four exposures.
                 _hdrEnabled = individual;
+                // The first refused write's error stays in the status line.
+                string failure = null;
 
                 if (individual)
                 {
                     for (int i = 0; i < ExposureSelectors.Length; ++i)
-                        WriteIndividualExposure(i);
+                    {
+                        string error = WriteIndividualExposure(i);
+                        failure = failure ?? error;
+                    }
                 }
                 else
                 {
@@ -484,9 +490,9 @@ namespace IMX900_HDR
                     PropFloat actual = map.Find(PropId.ExposureTime);
                     commonExposureControl.SetValueSilently(actual.Value);
                 }
-                setLabelstatus(individual
+                setLabelstatus(failure ?? (individual
                     ? "Individual: 4系統の個別露光を6画面で表示"
-                    : "Common: 共通露光の画像を6画面で表示");
+                    : "Common: 共通露光の画像を6画面で表示"));
             }
             catch (Exception ex)
             {
@@ -497,10 +503,11 @@ namespace IMX900_HDR
             UpdateGUIState();
         }
 
-        private void WriteIndividualExposure(int index)
+        /// <summary>Returns the error shown in the status line, or null when nothing failed.</summary>
+        private string WriteIndividualExposure(int index)
         {
             if (!_grabber.IsDeviceValid || !_hdrEnabled ||
-                index < 0 || index >= ExposureSelectors.Length) return;
+                index < 0 || index >= ExposureSelectors.Length) return null;
 
             try
             {
@@ -545,10 +552,13 @@ namespace IMX900_HDR
                     throw new InvalidOperationException(
                         "カメラが個別露光値の変更を受け付けませんでした。" +
                         "カメラ設定とPixelFormatを確認してください。");
+                return null;
             }
             catch (Exception ex)
             {
-                setLabelstatus("個別露光の設定に失敗しました: " + ex.Message);
+                string message = "個別露光の設定に失敗しました: " + ex.Message;
+                setLabelstatus(message);
+                return message;
             }
         }
 
