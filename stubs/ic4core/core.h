@@ -1,6 +1,6 @@
 // Stand-in for the native camera core library (libic4core) and for the camera it drives: a
 // simulated IMX900 sensor with four individually exposed pixel groups. Written from the managed
-// callers (002_ic4/src/NativeInterface.cs and its users). It does not talk to real hardware, has
+// callers (ic4/src/NativeInterface.cs and its users). It does not talk to real hardware, has
 // no GenICam transport, no device enumeration API, no display and no GUI (the two dialog functions
 // are stand-ins that open the simulated camera / change nothing).
 #pragma once
