@@ -12,8 +12,6 @@ namespace IMX900_HDR
         {
             if (!File.Exists(settingsPath)) return null;
 
-            // The path is used as given; a relative path resolves against the current directory.
-            string fullPath = settingsPath;
             var settings = new XmlReaderSettings
             {
                 DtdProcessing = DtdProcessing.Prohibit,
@@ -21,7 +19,8 @@ namespace IMX900_HDR
                 MaxCharactersInDocument = 65536
             };
 
-            using (XmlReader reader = XmlReader.Create(fullPath, settings))
+            // The path is used as given; a relative path resolves against the current directory.
+            using (XmlReader reader = XmlReader.Create(settingsPath, settings))
             {
                 XElement root = XElement.Load(reader);
                 if (root.Name != "ImageSaveSettings")

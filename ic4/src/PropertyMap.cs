@@ -665,7 +665,7 @@ namespace ic4
             {
                 throw new ArgumentNullException(nameof(enumerationId));
             }
-            return (bool)GetValueBool(enumerationId.PropName);
+            return GetValueBool(enumerationId.PropName);
         }
 
         /*! retrieves a string representation of an integer property
@@ -1250,9 +1250,8 @@ namespace ic4
         /// </summary>
         public byte[] Serialize()
         {
-            GCHandle? arrHandle;
+            GCHandle? arrHandle = null;
             byte[] arr = null;
-            arrHandle = null;
             // The lambda captures arr and arrHandle so the buffer the native code asks for ends up
             // as the returned array. Pinning keeps the garbage collector from moving the array
             // while native code holds its address.
@@ -1791,10 +1790,9 @@ namespace ic4
                 var value = new Byte[Size];
                 // fixed pins the array only for the native read, and the pointer is not used
                 // outside this block.
-                fixed (Byte* bufO = value)
+                fixed (Byte* buffer = value)
                 {
-                    IntPtr buf = (IntPtr)bufO;
-                    if (!NativeInterface.PropRegisterGetValue(Handle, buf, (ulong)value.Length))
+                    if (!NativeInterface.PropRegisterGetValue(Handle, (IntPtr)buffer, (ulong)value.Length))
                     {
                         IC4Exception.ThrowLastError(null);
                     }
@@ -1809,10 +1807,9 @@ namespace ic4
                 }
                 // Copies the list into a new array so it can be pinned. The length passed is
                 // value.Count, so the caller decides how many bytes to write, independent of Size.
-                fixed (Byte* valO = value.ToArray())
+                fixed (Byte* buffer = value.ToArray())
                 {
-                    IntPtr val = (IntPtr)valO;
-                    if (!NativeInterface.PropRegisterSetValue(Handle, val, (ulong)value.Count))
+                    if (!NativeInterface.PropRegisterSetValue(Handle, (IntPtr)buffer, (ulong)value.Count))
                     {
                         IC4Exception.ThrowLastError(null);
                     }

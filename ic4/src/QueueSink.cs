@@ -65,8 +65,7 @@ namespace ic4
             framesQueuedDelegate = new NativeInterface.IC4_QUEUESINK_CALLBACKS.FramesQueuedDelegate(HandleFramesQueued);
             sinkDisconnectedDelegate = new NativeInterface.IC4_QUEUESINK_CALLBACKS.SinkDisconnectedDelegate(HandleSinkDisconnected);
 
-            NativeInterface.IC4_QUEUESINK_CONFIG config;
-            config = new NativeInterface.IC4_QUEUESINK_CONFIG();
+            var config = new NativeInterface.IC4_QUEUESINK_CONFIG();
             config.callbacks.sink_connected = sinkConnectedDelegate;
             config.callbacks.frames_queued = framesQueuedDelegate;
             config.callbacks.sink_disconnected = sinkDisconnectedDelegate;
@@ -157,8 +156,7 @@ namespace ic4
         {
             get
             {
-                NativeInterface.IC4_QUEUESINK_QUEUE_SIZES queueSizes;
-                queueSizes = new NativeInterface.IC4_QUEUESINK_QUEUE_SIZES();
+                var queueSizes = new NativeInterface.IC4_QUEUESINK_QUEUE_SIZES();
 
                 if (!NativeInterface.QueuesinkGetQueueSizes(this.Handle, ref queueSizes))
                 {
@@ -178,8 +176,7 @@ namespace ic4
         {
             get
             {
-                NativeInterface.IC4_IMAGE_TYPE nativeImageType;
-                nativeImageType = new NativeInterface.IC4_IMAGE_TYPE();
+                var nativeImageType = new NativeInterface.IC4_IMAGE_TYPE();
                 if (!NativeInterface.QueuesinkGetOutputImageType(this.Handle, ref nativeImageType))
                 {
                     IC4Exception.ThrowLastError();

@@ -28,8 +28,7 @@ namespace ic4
         /// </summary>
         public SnapSink(IEnumerable<PixelFormat> acceptedPixelFormats = null, SnapSinkAllocationStrategy strategy = null, IBufferAllocator customAllocator = null)
         {
-            NativeInterface.IC4_SNAPSINK_CONFIG config;
-            config = new NativeInterface.IC4_SNAPSINK_CONFIG();
+            var config = new NativeInterface.IC4_SNAPSINK_CONFIG();
             if (strategy != null)
             {
                 // Negatives are rejected because they are cast to UInt64 below.
@@ -91,8 +90,7 @@ namespace ic4
         {
             get
             {
-                NativeInterface.IC4_IMAGE_TYPE nativeImageType;
-                nativeImageType = new NativeInterface.IC4_IMAGE_TYPE();
+                var nativeImageType = new NativeInterface.IC4_IMAGE_TYPE();
                 if (!NativeInterface.SnapsinkGetOutputImageType(Handle, ref nativeImageType))
                 {
                     IC4Exception.ThrowLastError();

@@ -12,12 +12,12 @@ namespace ic4.Internal
         /// </summary>
         internal static string Get(IntPtr handle, GetStringDelegate func)
         {
-            var ptr = func(handle);
-            if (ptr == null)
+            var value = func(handle);
+            if (value == null)
             {
                 IC4Exception.ThrowLastError();
             }
-            return ptr;
+            return value;
         }
 
         /// <summary>
